@@ -12,7 +12,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage( AttributeTargets.Class )]
     public class BepInPlugin : Attribute
     {
         public readonly string GUID;

@@ -159,7 +159,7 @@ public enum FilterMode { Trilinear }
 
 public enum TextureWrapMode { Clamp }
 
-public enum KeyCode { None, Tab, BackQuote, LeftShift }
+public enum KeyCode { BackQuote }
 
 public class Texture2D
 {

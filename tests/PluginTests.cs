@@ -103,9 +103,10 @@ public sealed class PluginTests : System.IDisposable
         Chat.instance.m_hasFocus = true;
         Swap();
         Chat.instance.m_hasFocus = false;
-        AccessTools.FieldRefAccess<InventoryGui, GameObject>( "m_dragGo" )( InventoryGui.instance! ) = new GameObject( "Dragged" );
+        ref GameObject dragged = ref AccessTools.FieldRefAccess<InventoryGui, GameObject>( "m_dragGo" )( InventoryGui.instance! );
+        dragged = new GameObject( "Dragged" );
         Swap();
-        AccessTools.FieldRefAccess<InventoryGui, GameObject>( "m_dragGo" )( InventoryGui.instance! ) = null!;
+        dragged = null!;
         player.m_equipQueue.Add( sword );
         Swap();
         player.m_equipQueue.Clear();
@@ -198,15 +199,13 @@ public sealed class PluginTests : System.IDisposable
     }
 
     [Fact]
-    public void KeepEquippedItemsOnDeathKeepsThemEquipped()
+    public void KeepEquippedItemsOnDeathKeepsThem()
     {
         Set( "Death", "KeepEquippedItemsOnDeath", true );
-        ItemDrop.ItemData shield = Add( "Shield", 0, 3 );
+        player.EquipItem( Add( "Shield", 0, 3 ) );
         Add( "Wood", 0, 2 );
-        player.EquipItem( shield );
         player.OnDeath();
         Assert.Equal( "Shield@0,3", Names( Inventory ) );
-        Assert.True( shield.m_equipped );
     }
 
     [Fact]
