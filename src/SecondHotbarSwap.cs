@@ -136,13 +136,12 @@ public partial class Plugin : BaseUnityPlugin
         Inventory newStored = new( PluginName, null, HotbarWidth, 1 );
         foreach ( ItemDrop.ItemData item in leaving )
         {
-            int col = item.m_gridPos.x;
             if ( item.m_equipped )
             {
                 player.UnequipItem( item, true );
             }
 
-            newStored.MoveItemToThis( active, item, item.m_stack, col, 0 );
+            newStored.MoveItemToThis( active, item, item.m_stack, item.m_gridPos.x, 0 );
         }
 
         foreach ( ItemDrop.ItemData item in stored.GetAllItems().ToList() )
